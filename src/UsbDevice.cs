@@ -63,6 +63,59 @@ using UsbNativeLink;
        }
 
        /// <summary>
+       /// Open the first device with the given ids that has an interface of the given class with a
+       /// bulk IN and a bulk OUT endpoint, and claim that interface
+       /// </summary>
+       /// <param name="vid">The vendor id</param>
+       /// <param name="pid">The product id</param>
+       /// <param name="intf_class">The interface class</param>
+       /// <returns><value>true</value> if the device was opened, otherwise <value>false</value></returns>
+       [return: MarshalAs(UnmanagedType.U1)]
+       public unsafe bool Open(int vid, int pid, int intf_class)
+       {
+           Close();
+           WinWrappers.usb_find_busses();
+           WinWrappers.usb_find_devices();
+
+           for (usb_bus* bus = WinWrappers.usb_get_busses(); bus != null; bus = bus->next)
+           {
+               for (usb_device* dev = bus->devices; dev != null; dev = dev->next)
+               {
+                   if (dev->descriptor.idVendor != vid || dev->descriptor.idProduct != pid)
+                       continue;
+
+                   for (int c = 0; c < dev->descriptor.bNumConfigurations; c++)
+                   {
+                       usb_config_descriptor* config = &dev->config[c];
+                       for (int i = 0; i < config->bNumInterfaces; i++)
+                       {
+                           for (int a = 0; a < config->@interface[i].num_altsetting; a++)
+                           {
+                               usb_interface_descriptor* if_desc = &config->@interface[i].altsetting[a];
+                               if (if_desc->bInterfaceClass != intf_class || !FindEndpoints(if_desc))
+                                   continue;
+
+                               dev_config = config->bConfigurationValue;
+                               dev_intf = if_desc->bInterfaceNumber;
+                               Device = WinWrappers.usb_open(dev);
+                               if (Device != null &&
+                                   WinWrappers.usb_set_configuration(Device, dev_config) >= 0 &&
+                                   WinWrappers.usb_claim_interface(Device, dev_intf) >= 0)
+                               {
+                                   interface_claimed = true;
+                                   return true;
+                               }
+                               Close();
+                               return false;
+                           }
+                       }
+                   }
+               }
+           }
+           return false;
+       }
+
+       /// <summary>
        /// Tests wether a usb connection is open or not
        /// </summary>
        /// <returns><value>true</value> if the device is open, otherwise <value>false</value></returns>

@@ -15,6 +15,15 @@ using InterfaceLink;
             readonly UsbDevice UsbDev;
             readonly ByteBuf RxBuffer;
             uint CurRxLen;
+            /// <summary>
+            /// Creates the link; InitComm opens the device
+            /// </summary>
+            public UsbBulkLink()
+            {
+                AbortEvent = new EventHandle();
+                UsbDev = new UsbDevice();
+                RxBuffer = new ByteBuf(4096);
+            }
 #region Destructor
             private void DisposeLink()
             {
