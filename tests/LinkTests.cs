@@ -23,6 +23,8 @@ public unsafe class UsbBulkLinkTests
             }
             Assert.Equal(1, link.InitComm());
             Assert.Equal(0, link.InitComm());
+            // The using disposes it once more, which must free nothing twice.
+            link.Dispose();
         }
     }
 
@@ -94,6 +96,7 @@ public class UsbLinkTests
                 Assert.Equal(0, link.InitComm());
                 File.WriteAllBytes("COM1", new byte[] { 0x55 });
                 Assert.Equal(1, link.InitComm());
+                link.Dispose();
             }
         }
         finally

@@ -29,6 +29,7 @@
             private unsafe void CloseEvent()
             {
                 WinWrappers.CloseHandle(Event);
+                Event = null;
             }
             /// <summary>
             /// Signals the event
@@ -88,9 +89,9 @@
 
             private unsafe void FreeBuffer()
             {
-                    // Buf is not cleared after freeing, so disposing twice frees the same pointer
-                    // twice and Buf dangles after Dispose.
+                    // Buf is cleared after freeing, so a second Dispose frees null, which does nothing.
                     WinWrappers.free(Buf);
+                    Buf = null;
             }
 
             protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)

@@ -22,16 +22,15 @@ namespace UsbNativeLink
         {
             // The port is cancelled and closed before throwing so that no pending overlapped I/O
             // is left pointing at the structs. INVALID_HANDLE_VALUE marks it as closed, which
-            // keeps repeat calls harmless.
+            // keeps repeat calls harmless. The error is read first, before those calls change it.
+            uint lastError = WinWrappers.GetLastError();
             if (m_hCommPort != WinDefines.INVALID_HANDLE_VALUE)
             {
                 WinWrappers.CancelIo(m_hCommPort);
                 WinWrappers.CloseHandle(m_hCommPort);
                 m_hCommPort = WinDefines.INVALID_HANDLE_VALUE;
             }
-            // GetLastError is read after CancelIo and CloseHandle, so it may hold the error from
-            // those calls instead of the original failure.
-            throw new LLLinkException(string.Format("{0}. Last error: {1}", _Msg, WinWrappers.GetLastError()));
+            throw new LLLinkException(string.Format("{0}. Last error: {1}", _Msg, lastError));
         }
 
         private void IF_EX_THROW([MarshalAs(UnmanagedType.U1)] bool _Condition, string _Msg)

@@ -50,6 +50,9 @@ namespace UsbNativeLink
 
         private unsafe void ReleaseResources()
         {
+            // A second Dispose finds the native memory already freed and releases nothing twice.
+            if (m_pLock == null)
+                return;
             if (m_hCommPort != WinDefines.INVALID_HANDLE_VALUE)
             {
                 WinWrappers.CancelIo(m_hCommPort);
@@ -63,6 +66,8 @@ namespace UsbNativeLink
             WinWrappers.delete(m_pOverlapRead);
             WinWrappers.delete(m_pOverlapWrite);
             WinWrappers.delete(m_pLock);
+            m_pOverlapRead = m_pOverlapWrite = null;
+            m_pLock = null;
         }
     }
 }
