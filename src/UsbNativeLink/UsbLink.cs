@@ -65,12 +65,9 @@ namespace UsbNativeLink
 			// The port starts as closed so that an EX_THROW during construction skips CancelIo and
 			// CloseHandle.
 			m_hCommPort = WinDefines.INVALID_HANDLE_VALUE;
-            _OVERLAPPED* pOverlapRead = (_OVERLAPPED*)WinWrappers.@new(sizeof(_OVERLAPPED));
-            m_pOverlapRead = pOverlapRead;
-            _OVERLAPPED* pOverlapWrite = (_OVERLAPPED*)WinWrappers.@new(sizeof(_OVERLAPPED));
-            m_pOverlapWrite = pOverlapWrite;
-            _RTL_CRITICAL_SECTION* pLock = (_RTL_CRITICAL_SECTION*)WinWrappers.@new(sizeof(_RTL_CRITICAL_SECTION));
-            m_pLock = pLock;
+            m_pOverlapRead = (_OVERLAPPED*)WinWrappers.@new(sizeof(_OVERLAPPED));
+            m_pOverlapWrite = (_OVERLAPPED*)WinWrappers.@new(sizeof(_OVERLAPPED));
+            m_pLock = (_RTL_CRITICAL_SECTION*)WinWrappers.@new(sizeof(_RTL_CRITICAL_SECTION));
             // Auto-reset and unsignaled. The result is not checked here; a null handle only shows
             // up later, when Abort's SetEvent fails.
             m_hAbortEvent = WinWrappers.CreateEventW(0, 0, 0, 0);
