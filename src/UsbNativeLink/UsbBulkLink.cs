@@ -54,7 +54,7 @@ using InterfaceLink;
                 // The rx data will cached.
                 CurRxLen = UsbDev.Read(RxBuffer.Buf, RxBuffer.Len);
 
-                return (int)(CurRxLen == 0 ? 0 : 1);
+                return CurRxLen == 0 ? 0 : 1;
             }
 
             /// <summary>

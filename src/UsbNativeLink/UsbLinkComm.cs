@@ -45,7 +45,7 @@ namespace UsbNativeLink
                 IF_EX_THROW(0 == WinWrappers.GetOverlappedResult(m_hCommPort, m_pOverlapRead, &len, 0), "Failed to complete read from port");
             }
 
-            return (int)(len == 0 ? 0 : 1);
+            return len == 0 ? 0 : 1;
         }
 
         private unsafe void ReleaseResources()
